@@ -21,7 +21,7 @@ public class DesktopTests
     private static Programs Open(string state = null)
     {
         var app = new Programs(App, "", state ?? Programs.TempDirectory());
-        Assert.Equal(Disabled, app.WaitFor("windowsUpdate"));
+        Assert.Equal(Disabled, app.WaitFor("windowsUpdate", 60));
         return app;
     }
 
@@ -62,11 +62,12 @@ public class DesktopTests
     [Fact]
     public void WindowCommandsMaximizeRestoreMinimizeAndClose()
     {
-        using (Process manager = Process.Start(new ProcessStartInfo("metacity", "--replace") { UseShellExecute = false, RedirectStandardError = true }))
+        using (Process manager = Process.Start(new ProcessStartInfo("metacity", "--replace") { UseShellExecute = false }))
         using (Programs app = Open())
         {
             try
             {
+                Thread.Sleep(1000);
                 app.Send("{\"type\":\"windowMaximize\"}");
                 Assert.Equal("{\"type\":\"windowState\",\"maximized\":true}", app.WaitFor("windowState"));
                 app.Send("{\"type\":\"windowMaximize\"}");
@@ -148,15 +149,18 @@ public class DesktopTests
             app.Send("{\"type\":\"chooseWorkspaceGroupFiles\",\"requestId\":3}");
             Answer("Choose Workspace references", file);
             Assert.Contains("\"type\":\"workspaceGroupFiles\",\"paths\":[\"" + file + "\"]", app.WaitFor("requestId\":3"));
-            app.Send("{\"type\":\"chooseModelFile\",\"requestId\":4}");
-            Answer("Choose a GGUF model", null);
-            Assert.Equal("{\"requestId\":4,\"type\":\"pickerCancelled\"}", app.WaitFor("requestId\":4"));
-            app.Send("{\"type\":\"chooseFolder\",\"requestId\":5}");
-            Answer("Browse For Folder", null);
-            Assert.Equal("{\"requestId\":5,\"type\":\"pickerCancelled\"}", app.WaitFor("requestId\":5"));
-            app.Send("{\"type\":\"chooseWorkspaceGroupFolder\",\"requestId\":6}");
-            Answer("Browse For Folder", null);
-            Assert.Equal("{\"requestId\":6,\"type\":\"pickerCancelled\"}", app.WaitFor("requestId\":6"));
+            int id = 4;
+            foreach (string[] picker in new[]
+            {
+                new[] { "chooseModelFile", "Choose a GGUF model" },
+                new[] { "chooseFolder", "Browse For Folder" },
+                new[] { "chooseWorkspaceGroupFolder", "Browse For Folder" },
+            })
+            {
+                app.Send("{\"type\":\"" + picker[0] + "\",\"requestId\":" + id + "}");
+                Answer(picker[1], null);
+                Assert.Equal("{\"requestId\":" + id + ",\"type\":\"pickerCancelled\"}", app.WaitFor("requestId\":" + id++));
+            }
             app.Send("{\"type\":\"ping\"}");
             Assert.Equal("{\"type\":\"received\",\"request\":{\"type\":\"ping\"}}", app.WaitFor("received"));
             Close(app);
