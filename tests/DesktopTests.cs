@@ -31,6 +31,19 @@ public class DesktopTests
         Assert.Equal(0, app.Exit());
     }
 
+    /// <summary>
+    /// Sends each request in turn and checks the next printed line of its answer's type.
+    /// </summary>
+    private static void Exchange(Programs app, params string[] requestsAndAnswers)
+    {
+        for (int step = 0; step < requestsAndAnswers.Length; step += 2)
+        {
+            string answer = requestsAndAnswers[step + 1];
+            app.Send(requestsAndAnswers[step]);
+            Assert.Equal(answer, app.WaitFor(answer.Substring(0, answer.IndexOfAny(new[] { ',', ' ' }))));
+        }
+    }
+
     [Fact]
     public void OpensTheWorkspaceWithItsBackendAndUpdateStatus()
     {
@@ -68,12 +81,12 @@ public class DesktopTests
             try
             {
                 Thread.Sleep(1000);
-                app.Send("{\"type\":\"windowMaximize\"}");
-                Assert.Equal("{\"type\":\"windowState\",\"maximized\":true}", app.WaitFor("windowState"));
-                app.Send("{\"type\":\"windowMaximize\"}");
-                Assert.Equal("{\"type\":\"windowState\",\"maximized\":false}", app.WaitFor("windowState"));
-                app.Send("{\"type\":\"windowMinimize\"}");
-                Assert.Equal("{\"type\":\"windowState\",\"maximized\":false}", app.WaitFor("windowState"));
+                Exchange(
+                    app,
+                    "{\"type\":\"windowMaximize\"}", "{\"type\":\"windowState\",\"maximized\":true}",
+                    "{\"type\":\"windowMaximize\"}", "{\"type\":\"windowState\",\"maximized\":false}",
+                    "{\"type\":\"windowMinimize\"}", "{\"type\":\"windowState\",\"maximized\":false}"
+                );
                 Close(app);
             }
             finally
@@ -88,18 +101,15 @@ public class DesktopTests
     {
         using (Programs app = Open())
         {
-            app.Send("permission microphone");
-            Assert.Equal("permission microphone Deny", app.WaitFor("permission"));
-            app.Send("{\"type\":\"armDictation\",\"requestId\":5}");
-            Assert.Equal("{\"type\":\"dictationReady\",\"requestId\":5}", app.WaitFor("dictationReady"));
-            app.Send("permission microphone");
-            Assert.Equal("permission microphone Allow", app.WaitFor("permission"));
-            app.Send("permission camera");
-            Assert.Equal("permission camera Deny", app.WaitFor("permission"));
-            app.Send("{\"type\":\"disarmDictation\",\"requestId\":6}");
-            Assert.Equal("{\"type\":\"done\",\"requestId\":6}", app.WaitFor("done"));
-            app.Send("permission microphone");
-            Assert.Equal("permission microphone Deny", app.WaitFor("permission"));
+            Exchange(
+                app,
+                "permission microphone", "permission microphone Deny",
+                "{\"type\":\"armDictation\",\"requestId\":5}", "{\"type\":\"dictationReady\",\"requestId\":5}",
+                "permission microphone", "permission microphone Allow",
+                "permission camera", "permission camera Deny",
+                "{\"type\":\"disarmDictation\",\"requestId\":6}", "{\"type\":\"done\",\"requestId\":6}",
+                "permission microphone", "permission microphone Deny"
+            );
             Close(app);
         }
     }
