@@ -18,9 +18,9 @@ public class DesktopTests
     /// <summary>
     /// Opens the workspace on a new profile and waits until the page has loaded.
     /// </summary>
-    private static Programs Open(string state = null)
+    private static Programs Open()
     {
-        var app = new Programs(App, "", state ?? Programs.TempDirectory());
+        var app = new Programs(App, "", Programs.TempDirectory());
         Assert.Equal(Disabled, app.WaitFor("windowsUpdate", 60));
         return app;
     }
@@ -48,9 +48,12 @@ public class DesktopTests
     public void OpensTheWorkspaceWithItsBackendAndUpdateStatus()
     {
         string state = Programs.TempDirectory();
-        using (Programs app = Open(state))
+        using (var app = new Programs(App, "", state))
         {
-            Assert.Equal("{\"type\":\"init\",\"requestType\":\"ready\"}", app.WaitFor("init"));
+            // The backend's first line may reach the page before or after the update status.
+            string[] lines = { app.WaitFor("{", 60), app.WaitFor("{") };
+            Assert.Contains(Disabled, lines);
+            Assert.Contains("{\"type\":\"init\",\"requestType\":\"ready\"}", lines);
             Assert.Equal(app.Id.ToString(), File.ReadAllText(Path.Combine(state, "desktop.lock")));
             Assert.True(Directory.Exists(Path.Combine(state, "WebView2")));
             Close(app);
