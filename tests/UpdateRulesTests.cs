@@ -27,13 +27,6 @@ public class UpdateRulesTests
         );
     }
 
-    private static string TempDirectory()
-    {
-        string path = Path.Combine(Path.GetTempPath(), "salt-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(path);
-        return path;
-    }
-
     [Fact]
     public void ManifestReadAcceptsTheLargestRelease()
     {
@@ -87,7 +80,7 @@ public class UpdateRulesTests
     [Fact]
     public void JobFoldersHaveOneShape()
     {
-        string state = TempDirectory();
+        string state = Programs.TempDirectory();
         Assert.True(UpdateJob.IsJob(new DirectoryInfo(UpdateJob.NewDirectory(state))));
         Assert.False(UpdateJob.IsJob(new DirectoryInfo(Path.Combine(state, "windows-updates", Guid.NewGuid().ToString()))));
         Assert.False(UpdateJob.IsJob(new DirectoryInfo(Path.Combine(state, "other", Guid.NewGuid().ToString("N")))));
@@ -104,7 +97,7 @@ public class UpdateRulesTests
     [Fact]
     public void CleanRemovesOnlyKnownFilesAndAnEmptyJobFolder()
     {
-        string state = TempDirectory();
+        string state = Programs.TempDirectory();
         string job = StagedJob(state);
         string kept = StagedJob(state, "notes.txt", "Salt-UI-1.2-Windows-x64.msi");
         string other = Path.Combine(state, "windows-updates", "other");
@@ -124,7 +117,7 @@ public class UpdateRulesTests
     [Fact]
     public void CleanOldRemovesJobsOlderThanADay()
     {
-        string state = TempDirectory();
+        string state = Programs.TempDirectory();
         string old = StagedJob(state);
         string recent = StagedJob(state);
         Directory.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddHours(-30));
@@ -137,7 +130,7 @@ public class UpdateRulesTests
     [Fact]
     public void FailureNoteIsWrittenReadAndCleared()
     {
-        string state = TempDirectory();
+        string state = Programs.TempDirectory();
         UpdateJob.NewDirectory(state);
         UpdateJob.WriteFailure(state, "The update failed.");
         Assert.Equal("The update failed.", UpdateJob.ReadFailure(state));
