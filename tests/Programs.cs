@@ -45,6 +45,25 @@ internal sealed class Programs : IDisposable
     }
 
     /// <summary>
+    /// Runs action while the first file listed in job, other than notes.txt, can't be deleted, as
+    /// Windows keeps a running updater, and returns that file. Clean meets it before the others.
+    /// </summary>
+    internal static string Holding(string job, Action action)
+    {
+        string held = Directory.EnumerateFiles(job).First(path => Path.GetFileName(path) != "notes.txt");
+        Assert.Equal(0, Run("chattr", "+i \"" + held + "\""));
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Run("chattr", "-i \"" + held + "\"");
+        }
+        return held;
+    }
+
+    /// <summary>
     /// Starts mono on a program with standard input and output redirected and the profile in state.
     /// </summary>
     internal Programs(string program, string arguments, string state)

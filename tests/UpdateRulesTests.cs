@@ -106,7 +106,10 @@ public class UpdateRulesTests
         UpdateJob.Clean(job);
         UpdateJob.Clean(kept);
         UpdateJob.Clean(other);
+        string locked = StagedJob(state);
+        string held = Programs.Holding(locked, () => UpdateJob.Clean(locked));
         Assert.False(Directory.Exists(job));
+        Assert.Equal(new[] { held }, Directory.GetFiles(locked));
         Assert.Equal(
             new[] { "Salt-UI-1.2-Windows-x64.msi", "notes.txt" },
             Directory.GetFiles(kept).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal)

@@ -62,8 +62,8 @@ public class UpdaterTests
         string other = Stage(state, Guid.NewGuid().ToString("N"));
         Assert.Equal(1, Update(other, "99999999 close", state));
         Assert.False(Directory.Exists(other));
-        Assert.Equal(1, Update(job, "99999999 restart", state));
+        string held = Programs.Holding(job, () => Assert.Equal(1, Update(job, "99999999 restart", state)));
         Assert.StartsWith(note, File.ReadAllText(Path.Combine(state, "windows-updates", "result.txt")));
-        Assert.Equal(new[] { Path.Combine(job, "notes.txt") }, Directory.GetFiles(job));
+        Assert.Equal(new[] { held, Path.Combine(job, "notes.txt") }.OrderBy(path => path), Directory.GetFiles(job).OrderBy(path => path));
     }
 }

@@ -289,7 +289,7 @@ internal static class UpdateJob {
                 // Only the manifest, the updater and names shaped like a package are deleted, so
                 // any other file keeps the directory from being removed.
                 if (file.Name == ManifestName || file.Name == InstalledRelease.UpdaterName || Regex.IsMatch(file.Name, @"\ASalt-UI-[0-9]+\.[0-9]+\.[0-9]+-Windows-x64\.msi\z")) {
-                    try { file.Delete(); } catch (IOException) {}
+                    try { file.Delete(); } catch (IOException) {} catch (UnauthorizedAccessException) {}
                 }
             }
             if (Directory.GetFileSystemEntries(path).Length == 0) directory.Delete();

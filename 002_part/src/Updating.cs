@@ -342,7 +342,7 @@ internal static class UpdateJob {
                 if (file.Name != ManifestName &&
                     file.Name != InstalledRelease.UpdaterName &&
                     !Regex.IsMatch(file.Name, @"\ASalt-UI-[0-9]+\.[0-9]+\.[0-9]+-Windows-x64\.msi\z")) continue;
-                try { file.Delete(); } catch (IOException) { }
+                try { file.Delete(); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
             // The folder is removed only once it is empty, so a locked file or an unknown file
             // keeps it.
