@@ -14,10 +14,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using WinFileMode = System.IO.FileMode;
-using WinFileShare = System.IO.FileShare;
-using WinHttpClient = System.Net.Http.HttpClient;
-using WinProcess = System.Diagnostics.Process;
 
 sealed class WindowsUpdates
 {
@@ -88,7 +84,7 @@ sealed class WindowsUpdates
         // The linked token cancels on Stop or after 15 minutes, covering the manifest and package
         // downloads together.
         request.CancelAfter(TimeSpan.FromMinutes(15));
-        Tuple<string, string> prepared = await System.Threading.Tasks.Task.Run(() => Download(request.Token));
+        Tuple<string, string> prepared = await Task.Run(() => Download(request.Token));
         // If Stop ran during the download, the new folder is deleted here, because Stop only
         // cleans a folder already stored in pendingDirectory.
         if (stopped)
@@ -125,7 +121,7 @@ sealed class WindowsUpdates
     string publisher = UpdatePackage.VerifiedPublisher(installed.AppPath);
     // Redirects are not followed, so a 3xx answer fails EnsureSuccessStatusCode in Fetch.
     using (HttpClientHandler handler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
-    using (WinHttpClient client = new WinHttpClient(handler) { Timeout = TimeSpan.FromSeconds(60) })
+    using (HttpClient client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(60) })
     {
       client.DefaultRequestHeaders.UserAgent.ParseAdd("Salt-UI/" + installed.Version.ToString(3));
       byte[] manifestBytes;
@@ -141,11 +137,11 @@ sealed class WindowsUpdates
       string destination = Path.Combine(directory, chosen.FileName);
       try
       {
-        using (FileStream output = new FileStream(destination, WinFileMode.CreateNew, FileAccess.Write, WinFileShare.None))
+        using (FileStream output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None))
           await Fetch(client, new Uri(feed, chosen.FileName), output, chosen.size, token).ConfigureAwait(false);
         // The package is reopened with read sharing only, which blocks writers while it is
         // verified.
-        using (FileStream verified = File.Open(destination, WinFileMode.Open, FileAccess.Read, WinFileShare.Read)) UpdatePackage.Verify(destination, verified, chosen, publisher);
+        using (FileStream verified = File.Open(destination, FileMode.Open, FileAccess.Read, FileShare.Read)) UpdatePackage.Verify(destination, verified, chosen, publisher);
         token.ThrowIfCancellationRequested();
         File.WriteAllBytes(Path.Combine(directory, "stable.json"), manifestBytes);
         return Tuple.Create(directory, chosen.version);
@@ -159,7 +155,7 @@ sealed class WindowsUpdates
     }
   }
 
-  internal static async Task Fetch(WinHttpClient client, Uri uri, Stream output, long limit, CancellationToken token)
+  internal static async Task Fetch(HttpClient client, Uri uri, Stream output, long limit, CancellationToken token)
   {
     using (HttpResponseMessage response = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false))
     {
@@ -195,13 +191,13 @@ sealed class WindowsUpdates
       File.Copy(source, installer, true);
       // The copied updater stays open with read sharing while its publisher is checked and it
       // starts, so it cannot be rewritten in between.
-      using (FileStream seal = File.Open(installer, WinFileMode.Open, FileAccess.Read, WinFileShare.Read))
-      using (WinProcess current = WinProcess.GetCurrentProcess())
+      using (FileStream seal = File.Open(installer, FileMode.Open, FileAccess.Read, FileShare.Read))
+      using (Process current = Process.GetCurrentProcess())
       {
         UpdatePackage.RequirePublisher(installer, UpdatePackage.VerifiedPublisher(installed.AppPath));
         // The updater gets this process id followed by restart or close.
         ProcessStartInfo info = new ProcessStartInfo(installer, current.Id + (restart ? " restart" : " close")) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = pendingDirectory, WindowStyle = ProcessWindowStyle.Hidden };
-        using (WinProcess.Start(info)) { }
+        using (Process.Start(info)) { }
       }
       // Clearing the field keeps Stop from deleting the folder the updater now uses.
       pendingDirectory = null;
