@@ -128,7 +128,7 @@ sealed class WindowsUpdates
       using (MemoryStream buffer = new MemoryStream())
       {
         // The manifest is capped at 4096 bytes.
-        await Fetch(client, feed, buffer, 4096, token).ConfigureAwait(false);
+        await Fetch(client, feed, buffer, UpdateManifest.MaximumLength, token).ConfigureAwait(false);
         manifestBytes = buffer.ToArray();
       }
       UpdateManifest chosen = UpdateManifest.Read(manifestBytes);
@@ -143,7 +143,7 @@ sealed class WindowsUpdates
         // verified.
         using (FileStream verified = File.Open(destination, FileMode.Open, FileAccess.Read, FileShare.Read)) UpdatePackage.Verify(destination, verified, chosen, publisher);
         token.ThrowIfCancellationRequested();
-        File.WriteAllBytes(Path.Combine(directory, "stable.json"), manifestBytes);
+        File.WriteAllBytes(Path.Combine(directory, UpdateJob.ManifestName), manifestBytes);
         return Tuple.Create(directory, chosen.version);
       }
       catch
@@ -186,8 +186,8 @@ sealed class WindowsUpdates
     if (pendingDirectory == null) return false;
     try
     {
-      string installer = Path.Combine(pendingDirectory, "Salt UI Updater.exe");
-      string source = Path.Combine(Path.GetDirectoryName(installed.AppPath), "Salt UI Updater.exe");
+      string installer = Path.Combine(pendingDirectory, InstalledRelease.UpdaterName);
+      string source = Path.Combine(Path.GetDirectoryName(installed.AppPath), InstalledRelease.UpdaterName);
       File.Copy(source, installer, true);
       // The copied updater stays open with read sharing while its publisher is checked and it
       // starts, so it cannot be rewritten in between.
