@@ -8,21 +8,14 @@
  * result.txt failure note beside them.
  */
 using System;
-using System.Drawing;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 using Microsoft.Win32;
-using Application = System.Windows.Forms.Application;
-using FormTimer = System.Windows.Forms.Timer;
 
 /// <summary>
 /// JavaScriptSerializer fills the public settable properties; the internal members are derived from
@@ -227,7 +220,7 @@ internal static class UpdatePackage {
 
     internal static void VerifyInstaller(string path, Version version) {
         uint database;
-        if (MsiOpenDatabase(path, (IntPtr)0, out database) != 0)
+        if (MsiOpenDatabase(path, IntPtr.Zero, out database) != 0)
             throw new InvalidDataException("The download is not a readable Windows Installer package.");
         try {
             Guid upgradeCode;
