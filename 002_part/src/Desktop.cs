@@ -135,9 +135,8 @@ internal sealed class Desktop : Form
         // carries the running version, cut to three parts.
         if (!verify)
         {
-            string state = StateDirectory();
             updates = new WindowsUpdates(
-                state,
+                StateDirectory(),
                 (phase, message, canCheck, canInstall) =>
                     SendWeb(
                         json.Serialize(
@@ -649,7 +648,7 @@ internal sealed class Desktop : Form
         startInfo.EnvironmentVariables["PATH"] =
             Path.GetDirectoryName(runtime) + ";" + Environment.GetEnvironmentVariable("PATH");
         startInfo.EnvironmentVariables["NoDefaultCurrentDirectoryInExePath"] = "1";
-        this.backend = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
+        backend = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
         backend.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e)
         {
             // Empty lines are skipped. Each line must parse as a JSON object within 2 MiB before
@@ -681,7 +680,7 @@ internal sealed class Desktop : Form
                             && Equals(requestType, "ready")
                         )
                         {
-                            this.initialized = true;
+                            initialized = true;
                             CheckPresentation();
                         }
                     }
